@@ -25,7 +25,6 @@ namespace Example
         private static readonly JsonSerializerOptions Json = new JsonSerializerOptions { NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals };
 
         private GameConsole console;
-        private Player player;
         private int herds;
 
         internal static void Main()
@@ -44,7 +43,7 @@ namespace Example
             World.MakePrefabs();
             console = new GameObject("Console").AddComponent<GameConsole>();
             Chainloader.Load(typeof(PredatorsHunt.Plugin).Assembly, typeof(TheDeadRemain.DeadRemainPlugin).Assembly);
-            player = World.Enter();
+            World.Enter();
             Frames.Step(FrameSeconds);
         }
 
@@ -91,6 +90,8 @@ namespace Example
             int left = Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Contains(PredatorsHunt.Plugin.Guid));
             Say("plug-ins unloaded; methods still patched by " + PredatorsHunt.Plugin.Name + ": " + left);
         }
+
+        private static Player player => Player.m_localPlayer;
 
         private static void Say(string text) => Console.WriteLine(text);
 

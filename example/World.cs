@@ -89,7 +89,7 @@ namespace Example
         }
 
         // Loads the world: its systems (the navmesh agents are set up here), the ground, and the local player at the origin.
-        internal static Player Enter()
+        internal static void Enter()
         {
             root = new GameObject("_World");
             root.AddComponent<ZNet>();
@@ -102,9 +102,11 @@ namespace Example
             terrain = new GameObject("terrain") { layer = LayerMask.NameToLayer("terrain") };
             Box(terrain, new Vector3(0f, -50f, 0f), new Vector3(4000f, 100f, 4000f));
             root.AddComponent<Pathfinding>();
-            Player.m_localPlayer = Object.Instantiate(Prefabs["Player"], Vector3.zero, Quaternion.identity).GetComponent<Player>();
-            return Player.m_localPlayer;
+            SpawnPlayer();
         }
+
+        internal static void SpawnPlayer() =>
+            Player.m_localPlayer = Object.Instantiate(Prefabs["Player"], Vector3.zero, Quaternion.identity).GetComponent<Player>();
 
         // Leaves the world: every object in it goes, the loader's plug-ins and the console stay.
         internal static void Leave()

@@ -109,15 +109,24 @@ public class Character : MonoBehaviour
         }
         m_moveDir = flat / distance;
         float speed = run ? m_runSpeed : m_walk ? m_walkSpeed : m_speed;
-        Vector3 next = pos + m_moveDir * Mathf.Min(speed * dt, distance);
-        if (ZoneSystem.instance != null && ZoneSystem.instance.GetSolidHeight(next, out float height))
+        float length = Mathf.Min(speed * dt, distance);
+        Vector3 next = pos;
+        // Felt out in short pieces, so a thin wall is not stepped over.
+        for (float done = 0f; done < length;)
         {
-            if (height - pos.y > climb)
+            done = Mathf.Min(length, done + 0.1f);
+            Vector3 at = pos + m_moveDir * done;
+            if (ZoneSystem.instance != null && ZoneSystem.instance.GetSolidHeight(at, out float height))
             {
-                m_velocity = Vector3.zero;
-                return false;
+                if (height - next.y > climb) break;
+                at.y = height;
             }
-            next.y = height;
+            next = at;
+        }
+        if (next == pos)
+        {
+            m_velocity = Vector3.zero;
+            return false;
         }
         m_velocity = (next - pos) / dt;
         transform.position = next;
