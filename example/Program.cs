@@ -42,7 +42,7 @@ namespace Example
         {
             World.MakePrefabs();
             console = new GameObject("Console").AddComponent<GameConsole>();
-            Chainloader.Load(typeof(PredatorsHunt.Plugin).Assembly, typeof(TheDeadRemain.DeadRemainPlugin).Assembly);
+            Chainloader.Load(typeof(PredatorsHunt.Plugin).Assembly, typeof(TheDeadRemain.DeadRemainApi).Assembly);
             World.Enter();
             Frames.Step(FrameSeconds);
         }
@@ -89,6 +89,7 @@ namespace Example
             Chainloader.Unload();
             int left = Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Contains(PredatorsHunt.Plugin.Guid));
             Say("plug-ins unloaded; methods still patched by " + PredatorsHunt.Plugin.Name + ": " + left);
+            Frames.Shutdown();
         }
 
         private static Player player => Player.m_localPlayer;

@@ -11,9 +11,9 @@ using UnityEngine;
 namespace TheDeadRemain
 {
     [BepInPlugin(Guid, "The Dead Remain", "0.0.0")]
-    public sealed class DeadRemainPlugin : BaseUnityPlugin
+    internal sealed class DeadRemainPlugin : BaseUnityPlugin
     {
-        public const string Guid = "bradatro.valheim.thedeadremain";
+        internal const string Guid = "bradatro.valheim.thedeadremain";
 
         internal const float LifetimeSeconds = 600f;
         private const float ScavengeRange = 40f;

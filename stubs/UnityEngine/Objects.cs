@@ -12,7 +12,7 @@ namespace UnityEngine
         private int id = ++lastId;
         internal bool destroyed;
 
-        public string name { get; set; } = "";
+        public string name { get; internal set; } = "";
 
         public int GetInstanceID() => id;
 

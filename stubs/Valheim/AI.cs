@@ -17,7 +17,7 @@ public class BaseAI : MonoBehaviour
     internal bool m_alerted;
 
     private ZNetView m_nview;
-    protected Character m_character;
+    private protected Character m_character;
     private float m_timeSinceHurt = 9999f;
     private Vector3 m_randomMoveTarget;
     private bool m_haveRandomMoveTarget;
@@ -44,7 +44,7 @@ public class BaseAI : MonoBehaviour
         UpdateAI(dt);
     }
 
-    protected virtual bool UpdateAI(float dt) => true;
+    private protected virtual bool UpdateAI(float dt) => true;
 
     private void OnDamaged(float damage, Character attacker)
     {
@@ -63,7 +63,7 @@ public class BaseAI : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected bool CanSenseTarget(Character target, bool passiveAggresive)
+    private protected bool CanSenseTarget(Character target, bool passiveAggresive)
     {
         if (target == null) return false;
         return CanSeeTarget(target) || Vector3.Distance(transform.position, target.transform.position) <= m_hearRange;
@@ -74,7 +74,7 @@ public class BaseAI : MonoBehaviour
 
     // Walks or runs one frame toward the point. True on arrival, and also when the way on is refused: the creature
     // gives up on that point as the game does when it finds no path.
-    protected bool MoveTo(float dt, Vector3 point, float dist, bool run)
+    private protected bool MoveTo(float dt, Vector3 point, float dist, bool run)
     {
         if (Utils.DistanceXZ(point, transform.position) <= Mathf.Max(dist, 0.1f))
         {
@@ -87,15 +87,15 @@ public class BaseAI : MonoBehaviour
         return false;
     }
 
-    protected void SetAlerted(bool alert) => m_alerted = alert;
+    private protected void SetAlerted(bool alert) => m_alerted = alert;
 
-    protected void LookAt(Vector3 point) => m_character.Face(point - transform.position);
+    private protected void LookAt(Vector3 point) => m_character.Face(point - transform.position);
 
     public void LookTowards(Vector3 dir) => m_character.Face(dir);
 
     public void StopMoving() => m_character.Stop();
 
-    protected void RandomMovementArroundPoint(float dt, Vector3 point, float distance, bool run)
+    private protected void RandomMovementArroundPoint(float dt, Vector3 point, float distance, bool run)
     {
         if (!m_haveRandomMoveTarget || Utils.DistanceXZ(m_randomMoveTarget, point) > distance)
         {
@@ -108,7 +108,7 @@ public class BaseAI : MonoBehaviour
 
     // With nothing to do the creature stands where it is.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected void IdleMovement(float dt)
+    private protected void IdleMovement(float dt)
     {
         StopMoving();
     }
@@ -135,7 +135,7 @@ public class MonsterAI : BaseAI
     public bool IsEventCreature() => false;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected override bool UpdateAI(float dt)
+    private protected override bool UpdateAI(float dt)
     {
         if (m_targetCreature != null && m_targetCreature.IsDead()) m_targetCreature = null;
         m_updateTargetTimer -= dt;

@@ -33,7 +33,7 @@ public class Character : MonoBehaviour
 
     internal static readonly List<Character> s_characters = new List<Character>();
 
-    protected virtual void Awake() => s_characters.Add(this);
+    private protected virtual void Awake() => s_characters.Add(this);
 
     private void OnDestroy() => s_characters.Remove(this);
 
@@ -152,7 +152,7 @@ public class Humanoid : Character
     private Inventory m_inventory;
     internal ItemDrop.ItemData m_currentWeapon;
 
-    protected override void Awake()
+    private protected override void Awake()
     {
         base.Awake();
         m_inventory = new Inventory();
@@ -171,7 +171,7 @@ public class Player : Humanoid
     internal bool m_ghostMode;
     internal bool m_debugFly;
 
-    protected override void Awake()
+    private protected override void Awake()
     {
         base.Awake();
         s_players.Add(this);
