@@ -18,6 +18,21 @@ public sealed class GameCollection : ICollectionFixture<Game>
 {
 }
 
+// Every test starts from the same world, reset.
+[Collection("game")]
+public abstract class GameTests
+{
+    protected readonly Game game;
+
+    protected GameTests(Game game)
+    {
+        this.game = game;
+        game.Reset();
+    }
+
+    protected static string Log => Game.Log.ToString();
+}
+
 // The start's world, loaded once: the loader, the patches and the world are process-wide, as in the game.
 public sealed class Game
 {

@@ -12,17 +12,8 @@ namespace PredatorsHunt.Tests;
 
 // One test a job of ../shared/JOBS.md, each through the start's world and the lines a player types.
 [Collection("game")]
-public sealed class JobTests
+public sealed class JobTests(Game game) : GameTests(game)
 {
-    private readonly Game game;
-
-    public JobTests(Game game)
-    {
-        this.game = game;
-        game.Reset();
-    }
-
-    private static string Log => Game.Log.ToString();
 
     [Fact]
     public void Load_WritesEverySetting_InstallsEveryHook_RegistersTheCommands_BindsTheDeadRemain()

@@ -10,18 +10,9 @@ namespace PredatorsHunt.Tests;
 
 // The rules, branches and error paths that the jobs rest on.
 [Collection("game")]
-public sealed class RuleTests
+public sealed class RuleTests(Game game) : GameTests(game)
 {
     private const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
-    private readonly Game game;
-
-    public RuleTests(Game game)
-    {
-        this.game = game;
-        game.Reset();
-    }
-
-    private static string Log => Game.Log.ToString();
 
     [Fact]
     public void PatternSet_ExactPrefixSuffixContainsAndGlobs_IgnoreCase_DropBareStars()
