@@ -28,7 +28,7 @@ namespace Example
             Box(pole, new Vector3(0f, 1f, 0f), new Vector3(0.2f, 2f, 0.2f));
             GameObject chest = Piece("piece_chest_wood");
             chest.AddComponent<Container>();
-            Box(chest, new Vector3(0f, 0.4f, 0f), new Vector3(1f, 0.8f, 0.6f));
+            Box(chest.AddChild("model"), new Vector3(0f, 0.4f, 0f), new Vector3(1f, 0.8f, 0.6f));
             // Four steps of 0.25 m over 2 m, climbing toward the piece's forward: each rise is under the Humanoid climb.
             GameObject stair = Piece("wood_stair");
             for (int i = 0; i < 4; i++)

@@ -1,6 +1,7 @@
 // Stand-in for The Dead Remain, the plug-in beside Predators Hunt: a creature that dies leaves a carcass whose scent
-// fades as it ages and is eaten, and idle scavengers near a carcass that no player stands near walk to it and feed
-// (ZDO int "tdr_fs": 1 walking there, 2 feeding, 0 done). Not that mod.
+// fades as it ages and is eaten, and scavengers within 40 m of a carcass that no player stands near walk to it and feed
+// (ZDO int "tdr_fs": 1 walking there, 2 feeding, 0 done). It takes only idle creatures that are not alerted and not
+// full, and a player who stays near the carcass drives the scavenger off. Not that mod.
 using System.Collections;
 using System.Collections.Generic;
 using BepInEx;
