@@ -147,7 +147,6 @@ namespace UnityEngine
             {
                 Component c = (Component)components[i].Copy();
                 c.gameObject = copy;
-                if (c is MonoBehaviour mb) mb.started = false;
                 copy.components.Add(c);
             }
             foreach (GameObject child in children) copy.children.Add(child.CloneTree(copy));
