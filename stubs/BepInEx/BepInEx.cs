@@ -96,6 +96,8 @@ namespace BepInEx
                 {
                     new ManualLogSource("BepInEx").LogInfo("Loading [" + info.Metadata.Name + " " + info.Metadata.Version + "]");
                     info.Instance = (BaseUnityPlugin)manager.AddComponent(type);
+                    // What Awake bound is written at once, so the file holds every setting.
+                    info.Instance.Config.Save();
                 }
                 Frames.StartPending();
             }

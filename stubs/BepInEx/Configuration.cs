@@ -42,7 +42,6 @@ namespace BepInEx.Configuration
             ConfigEntry<T> entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
             if (fromFile.TryGetValue((section, key), out string text)) entry.SetSerializedValue(text, false);
             Entries.Add(entry);
-            Save();
             return entry;
         }
 
