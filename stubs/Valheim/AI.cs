@@ -83,7 +83,7 @@ public class BaseAI : MonoBehaviour
         }
         float climb = Pathfinding.instance != null ? Pathfinding.instance.ClimbOf(m_pathAgentType) : 0.3f;
         if (!m_character.StepToward(point, dt, run, climb)) return true;
-        m_character.Face(point - transform.position);
+        LookAt(point);
         return false;
     }
 

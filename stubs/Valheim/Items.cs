@@ -83,11 +83,11 @@ public class StaticTarget : MonoBehaviour
 
 public class Piece : StaticTarget
 {
-    internal bool m_placed;
-
-    // The player has just built this piece.
+    // The player has just built this piece: the game's own effects are not played here, only the hook runs.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    internal void OnPlaced() => m_placed = true;
+    internal void OnPlaced()
+    {
+    }
 }
 
 public class WearNTear : MonoBehaviour

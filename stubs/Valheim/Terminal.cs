@@ -20,14 +20,10 @@ public abstract class Terminal : MonoBehaviour
 
     public class ConsoleCommand
     {
-        internal readonly string Command;
-        internal readonly string Description;
         private readonly ConsoleEvent action;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false)
         {
-            Command = command;
-            Description = description;
             this.action = action;
             commands[command] = this;
         }
