@@ -108,17 +108,18 @@ namespace Example
 
         private void Goto(float x, float z)
         {
-            Vector3 to = new Vector3(x, 0f, z);
-            if (ZoneSystem.instance.GetSolidHeight(to, out float y)) to.y = y;
+            Vector3 to = OnTop(new Vector3(x, 0f, z));
             player.transform.position = to;
             Say("you are at " + to.ToString("F1"));
         }
 
-        private Vector3 InFront(float distance)
+        private static Vector3 InFront(float distance) => OnTop(player.transform.position + player.transform.forward * distance);
+
+        // The point raised or lowered onto whatever is solid there.
+        private static Vector3 OnTop(Vector3 point)
         {
-            Vector3 spot = player.transform.position + player.transform.forward * distance;
-            if (ZoneSystem.instance.GetSolidHeight(spot, out float y)) spot.y = y;
-            return spot;
+            if (ZoneSystem.instance.GetSolidHeight(point, out float y)) point.y = y;
+            return point;
         }
 
         private void Drop(string item, int count)

@@ -92,9 +92,10 @@ namespace BepInEx
                         PluginInfos[meta.GUID] = info;
                         loaded.Add((info, type));
                     }
+                ManualLogSource log = new ManualLogSource("BepInEx");
                 foreach ((PluginInfo info, Type type) in loaded)
                 {
-                    new ManualLogSource("BepInEx").LogInfo("Loading [" + info.Metadata.Name + " " + info.Metadata.Version + "]");
+                    log.LogInfo("Loading [" + info.Metadata.Name + " " + info.Metadata.Version + "]");
                     info.Instance = (BaseUnityPlugin)manager.AddComponent(type);
                     // What Awake bound is written at once, so the file holds every setting.
                     info.Instance.Config.Save();

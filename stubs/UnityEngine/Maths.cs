@@ -175,9 +175,7 @@ namespace UnityEngine
     // One seeded generator, so a run of the start repeats itself.
     public static class Random
     {
-        private static System.Random generator = new System.Random(1);
-
-        internal static void InitState(int seed) => generator = new System.Random(seed);
+        private static readonly System.Random generator = new System.Random(1);
 
         public static float value => (float)generator.NextDouble();
 

@@ -35,7 +35,7 @@ public class Character : MonoBehaviour
 
     private protected virtual void Awake() => s_characters.Add(this);
 
-    private void OnDestroy() => s_characters.Remove(this);
+    private protected virtual void OnDestroy() => s_characters.Remove(this);
 
     // A leap flies under gravity until the body comes down on something solid.
     private void Update()
@@ -177,10 +177,10 @@ public class Player : Humanoid
         s_players.Add(this);
     }
 
-    private void OnDestroy()
+    private protected override void OnDestroy()
     {
+        base.OnDestroy();
         s_players.Remove(this);
-        s_characters.Remove(this);
         if (m_localPlayer == this) m_localPlayer = null;
     }
 

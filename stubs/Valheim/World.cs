@@ -196,9 +196,7 @@ public class WorldGenerator
     public static WorldGenerator instance;
 
     // One biome everywhere in this small world.
-    internal Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
-
-    public Heightmap.Biome GetBiome(Vector3 point) => m_biome;
+    public Heightmap.Biome GetBiome(Vector3 point) => Heightmap.Biome.Meadows;
 }
 
 public class ObjectDB : MonoBehaviour
