@@ -284,8 +284,8 @@ namespace PredatorsHunt
                 float total = strength * PhConfig.TrailStrength.Value;
 
                 // With spacing 3, a new point is laid once the player is at least 3 metres from
-                // the last one.
-                bool depositNew = !trail.HasDeposit || (position - trail.LastDeposit).sqrMagnitude >= spacing * spacing;
+                // the last one, or at once when the trail has no point left to renew.
+                bool depositNew = !trail.HasDeposit || points.Count == 0 || (position - trail.LastDeposit).sqrMagnitude >= spacing * spacing;
                 if (depositNew)
                 {
                     points.Add(new TrailPoint { Position = position, Strength = total, Time = now });

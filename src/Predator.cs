@@ -40,8 +40,8 @@ namespace PredatorsHunt
         internal readonly Character Character;
         internal readonly ZNetView NView;
         internal readonly string Prefab;
-        internal readonly float Nose;
-        internal readonly bool CarcassEater;
+        internal float Nose;
+        internal bool CarcassEater;
         private readonly Pathfinding.AgentType baseAgent;
         private readonly float fleeIfLowHealth;
         private readonly bool fleeIfHurtUnreachable;
@@ -208,6 +208,8 @@ namespace PredatorsHunt
                 }
                 else if (feed != lastFeedState)
                 {
+                    // Only time spent eating counts toward being sated, not the walk to the carcass.
+                    if (feed == 2) feedStart = now;
                     Note("The Dead Remain: " + FeedPhase(feed));
                 }
                 lastFeedState = feed;

@@ -103,10 +103,17 @@ internal static class Predators
         {
             // Destroyed AIs and prefabs no longer on the list are released before removal so their
             // hunt state is not left applied.
-            if (kv.Key == null || PhConfig.NoseOf(kv.Value.Prefab) <= 0f)
+            float nose = PhConfig.NoseOf(kv.Value.Prefab);
+            if (kv.Key == null || nose <= 0f)
             {
                 kv.Value.ReleaseLocal("no longer on the Predators list");
                 Stale.Add(kv.Key);
+            }
+            else
+            {
+                // An edited nose or carcass-eater list applies to those already awake as well.
+                kv.Value.Nose = nose;
+                kv.Value.CarcassEater = PhConfig.CarcassEaterSet.Matches(kv.Value.Prefab);
             }
         }
         for (int i = 0; i < Stale.Count; i++)

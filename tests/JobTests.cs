@@ -47,6 +47,11 @@ public sealed class JobTests(Game game) : GameTests(game)
         try { Assert.Null(game.Spawn("Wolf", 180f, 30f)); }
         finally { template.m_flying = false; }
 
+        game.Run("set Predators Wolf:3", "set CarcassEaters Ulv");
+        game.Until(() => false, 0.1f);
+        Assert.Equal(3f, wolf.Nose);
+        Assert.False(wolf.CarcassEater);
+
         game.Run("set Predators Boar:0.7");
         Assert.True(game.Until(() => Predators.Get(boar) != null, 1f));
         Assert.Equal(0.7f, Predators.Get(boar).Nose);
@@ -153,6 +158,13 @@ public sealed class JobTests(Game game) : GameTests(game)
         Assert.True(game.Until(() => wolf.State == HuntState.Interested, 10f));
         Assert.Equal(SourceKind.Trail, wolf.Fix.Kind);
         Assert.True(wolf.Fix.Goal.z > wolf.Fix.Source.z + 6f);
+
+        // Standing still after the trails were switched off and on again still lays a point.
+        game.Run("set EnableTrails false");
+        game.Until(() => false, 1.1f);
+        game.Run("set EnableTrails true");
+        game.Until(() => false, 1.1f);
+        Assert.Single(PlayerScent.TrailOf(Game.Player).Points);
     }
 
     [Fact]

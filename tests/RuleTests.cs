@@ -248,8 +248,19 @@ public sealed class RuleTests(Game game) : GameTests(game)
     }
 
     [Fact]
-    public void InterruptedWhileFeeding_AttacksWithoutFlightForFeedRageSeconds()
+    public void LeavingTheCarcass_InterruptedAttacksWithoutFlightForFeedRageSeconds_OnlyTimeSpentEatingSates()
     {
+        Predator eater = game.Spawn("Wolf", 90f, 40f);
+        ZDO zdo = eater.NView.GetZDO();
+        foreach ((int state, float seconds) in new[] { (1, 15f), (2, 10f), (0, 0.5f) })
+        {
+            zdo.Set(DeadRemainLink.FeedStateKey, state);
+            game.Until(() => false, seconds);
+        }
+        Assert.Contains("Feeding -> Unaware: left the carcass", Log);
+        Assert.False(eater.Sated(Time.time));
+
+        game.Reset();
         game.Run("set CarcassChanceByBiome Meadows:100", "set FeedRageSeconds 3");
         game.Spawn("Boar", 0f, 5f);
         Predator wolf = game.Spawn("Wolf", 0f, 30f);
