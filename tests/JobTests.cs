@@ -271,6 +271,14 @@ public sealed class JobTests(Game game) : GameTests(game)
         Assert.True(game.Until(() => wolf.Leaps > 0, 20f));
         Assert.Contains("pursuit navmesh reaches Player where the normal one does not (step 1.0 m)", Log);
         Assert.True(game.Until(() => Vector3.Distance(wolf.Position, Game.Player.transform.position) < 2f, 10f));
+
+        // Held up by a low row of chests it sees over, short of the player: it leaps over.
+        game.Reset();
+        for (int x = -4; x <= 4; x++) UnityEngine.Object.Instantiate(Example.World.Prefabs["piece_chest_wood"], new Vector3(x, 0f, 0f), Quaternion.identity);
+        game.Run("goto 0 -5");
+        Predator stuck = game.Spawn("Wolf", 0f, 25f);
+        Assert.True(game.Until(() => stuck.Leaps > 0, 30f));
+        Assert.Matches(@"leaps [\d.]+ m across, [\d.-]+ m up toward Player \(stuck\)", Log);
     }
 
     [Fact]

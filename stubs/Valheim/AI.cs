@@ -40,7 +40,6 @@ public class BaseAI : MonoBehaviour
         if (m_character == null || m_character.IsDead()) return;
         float dt = Time.deltaTime;
         m_timeSinceHurt += dt;
-        m_character.Stop();
         UpdateAI(dt);
     }
 
