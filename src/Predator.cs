@@ -316,13 +316,13 @@ namespace PredatorsHunt
         }
         private void Adopt(ScentFix fix, float now)
         {
-            bool sameSource = fix.Key != SourceKey || fix.Kind == SourceKind.None;
+            bool newSource = fix.Key != SourceKey || fix.Kind == SourceKind.None;
             Fix = fix;
             SourceKind = fix.Kind == SourceKind.Trail ? SourceKind.Player : fix.Kind;
             SourceKey = fix.Key;
             sourcePlayer = fix.Player;
             lastScent = now;
-            if (sameSource)
+            if (newSource)
             {
                 strongSamples = 0;
                 weakSamples = 0;

@@ -522,7 +522,7 @@ namespace PredatorsHunt
             {
                 for (int a = 0; a < RingAngles; a++)
                 {
-                    // Each ring is offset by a quarter of a 22.5 degree step per half-metre, so
+                    // Each ring is offset by half of a 22.5 degree step per half-metre, so
                     // successive rings do not sample the same bearings.
                     float angle = (a + (reach / RingStep) * 0.5f) * 22.5f * Mathf.Deg2Rad;
                     Vector3 sky = new Vector3(

@@ -279,8 +279,8 @@ namespace PredatorsHunt
             WearNTear w = go.GetComponent<WearNTear>();
             if (w != null)
             {
-                // Turning wear on for unsupported pieces means a platform that lacks support will
-                // decay the way a built one would.
+                // Turning off the wear of unsupported pieces keeps the test platform standing
+                // however well its poles support it.
                 w.m_noSupportWear = false;
             }
             ZNetView nv = go.GetComponent<ZNetView>();
