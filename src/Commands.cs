@@ -90,7 +90,7 @@ internal static class PhCommands
     private static string Status()
     {
         StringBuilder sb = new();
-        sb.AppendLine($"Predators Hunt 0.1.0{(PhConfig.Enabled.Value ? "" : " (switched OFF)")}");
+        sb.AppendLine($"{Plugin.Name} {Plugin.Version}{(PhConfig.Enabled.Value ? "" : " (switched OFF)")}");
         sb.AppendLine("patches: " + Hooks.Summary());
         sb.AppendLine("The Dead Remain: " + DeadRemainLink.Status + "; carcasses smelled: " + DeadRemainLink.Carcasses.Count);
         sb.AppendLine("pursuit navmesh: " + PathAgents.Report);

@@ -311,7 +311,7 @@ namespace PredatorsHunt
                 Distance = Vector3.Distance(Position, clue), Player = player
             };
             Adopt(fix, now);
-            Estimate = Blur(clue, fix.Distance * 0.25f);
+            Estimate = Blur(clue, fix.Distance * HearingClueError);
             Enter(state, why);
         }
         private void Adopt(ScentFix fix, float now)
@@ -363,7 +363,7 @@ namespace PredatorsHunt
                     ScentField.KeyOf(cluePlayer) == SourceKey))
                 {
                     sourcePlayer = cluePlayer;
-                    Estimate = Blur(clue, Vector3.Distance(Position, clue) * 0.25f);
+                    Estimate = Blur(clue, Vector3.Distance(Position, clue) * HearingClueError);
                 }
             }
             if (lingerUntil > 0f)
@@ -681,7 +681,7 @@ namespace PredatorsHunt
                 {
                     nextClueUse = now + 5f;
                     waypoints.RemoveRange(waypointIndex, waypoints.Count - waypointIndex);
-                    var heard = Blur(clue, Vector3.Distance(Position, clue) * 0.25f);
+                    var heard = Blur(clue, Vector3.Distance(Position, clue) * HearingClueError);
                     waypoints.Add(heard);
                     searchRadius = PhConfig.SearchStartRadius.Value;
                     AddSearchRing(heard);
