@@ -48,12 +48,12 @@ namespace PredatorsHunt
                 ItemDrop drop = drops[i];
                 if (drop == null || drop.m_itemData == null) continue;
                 int kind = FoodScent.Classify(drop.m_itemData);
-                if (kind == 0) continue;
+                if (kind == FoodScent.None) continue;
                 // A stack of zero still counts as one item so every classified drop gives off some
                 // scent.
                 int count = Mathf.Max(1, drop.m_itemData.m_stack);
-                // Kind 1 feeds the count in as raw food, any other non-zero kind as cooked.
-                float strength = (kind == 1
+                // Raw food feeds the count in as raw, any other kind as cooked.
+                float strength = (kind == FoodScent.Raw
                     ? FoodScent.Of(count, 0)
                     : FoodScent.Of(0, count)) * PhConfig.DroppedFoodScent.Value;
                 Dropped.Add(new DroppedFood
@@ -194,7 +194,7 @@ namespace PredatorsHunt
                     : PhConfig.HungryCarcassPreference.Value;
                 IReadOnlyList<DeadRemainLink.CarcassScent> corpses =
                     DeadRemainLink.Carcasses;
-                float basalCarrion = PhConfig.CarcassScent.Value;
+                float carcassScent = PhConfig.CarcassScent.Value;
                 for (int i = 0; i < corpses.Count; i++)
                 {
                     DeadRemainLink.CarcassScent corpse = corpses[i];
@@ -204,7 +204,7 @@ namespace PredatorsHunt
                     // that already outscored everything before it.
                     ScentFix candidate = best;
                     if (Consider(ref candidate, SourceKind.Carcass, corpse.Key,
-                        corpse.Center, basalCarrion * corpse.Freshness, at, nose,
+                        corpse.Center, carcassScent * corpse.Freshness, at, nose,
                         weight, null))
                     {
                         if (predator == null ||
@@ -251,19 +251,17 @@ namespace PredatorsHunt
         internal static void RangesFor(float strength, float nose,
             out float down, out float across, out float up)
         {
-            Vector3 zero = Vector3.zero;
             Vector3 wind = Air.WindDir;
             // A zero wind direction would make every probe sit on the source, so an arbitrary
             // forward direction stands in.
             if (wind == Vector3.zero) wind = Vector3.forward;
             // Rotating the wind 90 degrees in the horizontal plane gives the crosswind direction.
             Vector3 sideways = new Vector3(wind.z, 0f, -wind.x);
-            float wind1;
             // The listener is probed 10 m from a source at the origin in each direction; only the
             // wind factor depends on these positions.
-            down = RangeOf(strength, zero, wind * 10f, nose, out wind1);
-            across = RangeOf(strength, zero, sideways * 10f, nose, out wind1);
-            up = RangeOf(strength, zero, -wind * 10f, nose, out wind1);
+            down = RangeOf(strength, Vector3.zero, wind * 10f, nose, out _);
+            across = RangeOf(strength, Vector3.zero, sideways * 10f, nose, out _);
+            up = RangeOf(strength, Vector3.zero, -wind * 10f, nose, out _);
         }
     }
 
@@ -498,11 +496,10 @@ namespace PredatorsHunt
             Vector3 p = chest.Center;
 
             // Height is the chest's base above the ground beneath it.
-            float topOfPart = chest.BaseY;
-            float ground = GroundBelow(new Vector3(p.x, topOfPart, p.z));
+            float ground = GroundBelow(new Vector3(p.x, chest.BaseY, p.z));
             // Height is measured from the lowest collider point, so a tall chest sitting on the
             // ground does not count as raised.
-            chest.Height = topOfPart - ground;
+            chest.Height = chest.BaseY - ground;
             if (chest.Height < minHeight)
             {
                 verdict = "base " + F(chest.Height) + " m above the ground, needs " + F(minHeight);
@@ -514,7 +511,7 @@ namespace PredatorsHunt
 
             // Within range, terrain whose level reaches the chest's base is
             // not shelter, it is a boulder, a cave or a hillside.
-            float baseSurface = topOfPart - tolerance;
+            float baseSurface = chest.BaseY - tolerance;
             Candidates.Clear();
             // Rings start a quarter metre outside the footprint and step out by RingStep until the
             // clear radius; the 0.01 lets the last ring land on the radius despite float steps.
@@ -526,7 +523,7 @@ namespace PredatorsHunt
                     // successive rings do not sample the same bearings.
                     float angle = (a + (reach / RingStep) * 0.5f) * 22.5f * Mathf.Deg2Rad;
                     Vector3 sky = new Vector3(
-                        p.x + Mathf.Sin(angle) * reach, topOfPart + 3f, p.z + Mathf.Cos(angle) * reach);
+                        p.x + Mathf.Sin(angle) * reach, chest.BaseY + 3f, p.z + Mathf.Cos(angle) * reach);
                     RaycastHit hit;
                     if (Physics.Raycast(sky, Vector3.down, out hit,
                             3f + tolerance + 0.25f, naturalMask) && hit.point.y >= baseSurface)
@@ -568,7 +565,7 @@ namespace PredatorsHunt
                 verdict = "no navmesh";
                 return null;
             }
-            Pathfinding.AgentType[] pairs = PathAgents.HasPursuit(Pathfinding.AgentType.Humanoid)
+            Pathfinding.AgentType[] agentTypes = PathAgents.HasPursuit(Pathfinding.AgentType.Humanoid)
                 ? new[] { Pathfinding.AgentType.Humanoid, PathAgents.PursuitOf(Pathfinding.AgentType.Humanoid) }
                 : new[] { Pathfinding.AgentType.Humanoid };
             Vector3 center = chest.Center;
@@ -582,10 +579,10 @@ namespace PredatorsHunt
             // scan examined.
             float offset = PhConfig.CacheClearRadius.Value + 6f;
             bool sampledAny = false;
-            for (int t = 0; t < pairs.Length; t++)
+            for (int t = 0; t < agentTypes.Length; t++)
             {
                 NavMeshQueryFilter filter;
-                if (!PathAgents.TryFilter(pairs[t], out filter)) continue;
+                if (!PathAgents.TryFilter(agentTypes[t], out filter)) continue;
                 Vector3 spot = Vector3.zero;
                 bool haveSpot = false;
                 for (int pick = 0; pick < MaxNavmeshCandidates && !haveSpot; pick++)
@@ -599,7 +596,7 @@ namespace PredatorsHunt
                     // The start point is dropped onto the ground found from 50 m above it, since
                     // the ground there may differ from the ground under the chest.
                     from.y = GroundBelow(from + Vector3.up * 50f);
-                    pathfinding.HavePath(from, chest.Center, pairs[t]);
+                    pathfinding.HavePath(from, chest.Center, agentTypes[t]);
                     NavMeshHit hit;
                     // A start point with no navmesh within 2 m is skipped; if no agent type finds
                     // one the navmesh is treated as not built yet.
@@ -620,11 +617,11 @@ namespace PredatorsHunt
                     // level and is not counted.
                     if (Mathf.Abs(hit.position.y - candidate.y) > 0.75f) continue;
                     tried++;
-                    if (!pathfinding.HavePath(spot, hit.position, pairs[t])) continue;
+                    if (!pathfinding.HavePath(spot, hit.position, agentTypes[t])) continue;
                     verdict = "a creature can walk up to " +
                         F(hit.position.y - chest.BaseY) + " m from the base level " +
                         F(Utils.DistanceXZ(hit.position, center)) + " m away (" +
-                        pairs[t] + " navmesh)";
+                        agentTypes[t] + " navmesh)";
                     return false;
                 }
             }
