@@ -262,12 +262,12 @@ namespace PredatorsHunt
                 List<TrailPoint> points = trail.Points;
 
                 // Decay first, scaled by the time that passed
-                for (int scent = points.Count - 1; scent >= 0; scent--)
+                for (int j = points.Count - 1; j >= 0; j--)
                 {
-                    TrailPoint p = points[scent];
+                    TrailPoint p = points[j];
                     p.Strength *= decay;
-                    if (p.Strength < TrailMinStrength) points.RemoveAt(scent);
-                    else points[scent] = p;
+                    if (p.Strength < TrailMinStrength) points.RemoveAt(j);
+                    else points[j] = p;
                 }
 
                 if (!drop)

@@ -167,8 +167,8 @@ namespace PredatorsHunt
 
             int added = 0;
             Container c = chest != null ? chest.GetComponent<Container>() : null;
-            GameObject item0 = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(item) : null;
-            if (c != null && item0 != null && raw > 0 && c.GetInventory().AddItem(item0, raw))
+            GameObject itemPrefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(item) : null;
+            if (c != null && itemPrefab != null && raw > 0 && c.GetInventory().AddItem(itemPrefab, raw))
             {
                 added = raw;
             }
@@ -305,12 +305,12 @@ namespace PredatorsHunt
         private static Bounds Measure(GameObject prefab, Quaternion rot)
         {
             GameObject ghost = MakeGhost(prefab, GhostSpot, rot);
-            Bounds w = SolidBounds(ghost);
+            Bounds bounds = SolidBounds(ghost);
             UnityEngine.Object.DestroyImmediate(ghost);
             // The ghost was measured at GhostSpot, so subtracting it gives bounds relative to the
             // spawn point.
-            w.center -= GhostSpot;
-            return w;
+            bounds.center -= GhostSpot;
+            return bounds;
         }
 
         private static GameObject MakeGhost(GameObject prefab, Vector3 pos, Quaternion rot)
