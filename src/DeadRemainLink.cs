@@ -172,7 +172,7 @@ namespace PredatorsHunt
                 object id = handleId.GetValue(handle, null);
                 // ZDOID hashes the same for the same carcass across scans, which a plain handle
                 // object may not.
-                if (id is ZDOID) return ((ZDOID)id).GetHashCode();
+                if (id is ZDOID) return id.GetHashCode();
             }
             return handle.GetHashCode();
         }

@@ -72,8 +72,8 @@ namespace PredatorsHunt
         /// </summary>
         internal static string Summary()
         {
-            string s = string.Join(", ", Installed.ToArray());
-            if (Failed.Count > 0) s += " (off: " + string.Join(", ", Failed.ToArray()) + ")";
+            string s = string.Join(", ", Installed);
+            if (Failed.Count > 0) s += " (off: " + string.Join(", ", Failed) + ")";
             return s;
         }
 

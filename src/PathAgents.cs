@@ -128,11 +128,11 @@ namespace PredatorsHunt
                 }
                 catch (Exception e)
                 {
-                    Plugin.LogOnce("agent-" + source.ToString(), "Predators Hunt: pursuit agent for " + source.ToString() + " failed (" + e.Message + ").");
+                    Plugin.LogOnce("agent-" + source, "Predators Hunt: pursuit agent for " + source + " failed (" + e.Message + ").");
                 }
             }
 
-            Report = Registered.Count + " pursuit agent types" + (caps.Count > 0 ? "; " + string.Join("; ", caps.ToArray()) : "");
+            Report = Registered.Count + " pursuit agent types" + (caps.Count > 0 ? "; " + string.Join("; ", caps) : "");
             Plugin.Log.LogInfo("Predators Hunt: " + Report);
         }
 
