@@ -219,7 +219,7 @@ namespace Example
                         Attribute mark = method.GetCustomAttributes().FirstOrDefault(x => x.GetType().Name == "BridgeToolAttribute");
                         if (mark == null || (string)mark.GetType().GetProperty("Name").GetValue(mark) != tool) continue;
                         object[] values = method.GetParameters().Select(p => named.TryGetValue(p.Name, out string text)
-                            ? (p.ParameterType == typeof(bool) ? bool.Parse(text) : Convert.ChangeType(text, p.ParameterType, CultureInfo.InvariantCulture))
+                            ? Convert.ChangeType(text, p.ParameterType, CultureInfo.InvariantCulture)
                             : p.HasDefaultValue ? p.DefaultValue : null).ToArray();
                         return JsonSerializer.Serialize(method.Invoke(null, values), Json);
                     }

@@ -32,22 +32,16 @@ namespace BepInEx
             SoftDependency = 2,
         }
 
-        internal string DependencyGUID { get; }
-
         public BepInDependency(string DependencyGUID, DependencyFlags Flags)
         {
-            this.DependencyGUID = DependencyGUID;
         }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInProcess : Attribute
     {
-        internal string ProcessName { get; }
-
         public BepInProcess(string ProcessName)
         {
-            this.ProcessName = ProcessName;
         }
     }
 

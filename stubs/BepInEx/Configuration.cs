@@ -80,10 +80,7 @@ namespace BepInEx.Configuration
 
         internal void SetSerializedValue(string text, bool save)
         {
-            object value = SettingType == typeof(string) ? text
-                : SettingType == typeof(bool) ? bool.Parse(text)
-                : Convert.ChangeType(text, SettingType, CultureInfo.InvariantCulture);
-            BoxedValue = value;
+            BoxedValue = Convert.ChangeType(text, SettingType, CultureInfo.InvariantCulture);
             if (save) File.Save();
         }
 
